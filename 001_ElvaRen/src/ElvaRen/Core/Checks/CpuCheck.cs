@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
+using Microsoft.Extensions.Logging;
 using ElvaRen.Core.Configuration;
 
 namespace ElvaRen.Core.Checks;
@@ -14,6 +15,22 @@ public sealed class CpuCheck : MonitorCheckBase
     private readonly MetricThreshold _threshold;
     private readonly bool _hasThreshold;
     private readonly PerformanceCounter? _counter;
+
+    public CpuCheck(SystemMetricOptions options, int intervalSeconds, ILogger<CpuCheck> logger)
+        : base(TimeSpan.FromSeconds(intervalSeconds))
+    {
+        _threshold = options.Threshold;
+        _hasThreshold = _threshold.Warn.HasValue || _threshold.Fail.HasValue;
+        try
+        {
+            _counter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+        }
+        catch (Exception ex)
+        {
+            // Left null, so each run reports Unknown instead of failing.
+            logger.LogWarning(ex, "The CPU performance counter is unavailable; the cpu check will report Unknown.");
+        }
+    }
 
     public override string Name => "cpu";
     public override string Type => "cpu";

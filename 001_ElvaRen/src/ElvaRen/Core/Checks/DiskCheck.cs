@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
+using Microsoft.Extensions.Logging;
 using ElvaRen.Core.Configuration;
 
 namespace ElvaRen.Core.Checks;
@@ -21,6 +22,24 @@ public sealed class DiskCheck : MonitorCheckBase
     private readonly PerformanceCounter? _busy;
     private readonly PerformanceCounter? _read;
     private readonly PerformanceCounter? _write;
+
+    public DiskCheck(SystemMetricOptions options, int intervalSeconds, ILogger<DiskCheck> logger)
+        : base(TimeSpan.FromSeconds(intervalSeconds))
+    {
+        _threshold = options.Threshold;
+        _hasThreshold = _threshold.Warn.HasValue || _threshold.Fail.HasValue;
+        try
+        {
+            _busy = new PerformanceCounter("PhysicalDisk", "% Disk Time", "_Total");
+            _read = new PerformanceCounter("PhysicalDisk", "Disk Read Bytes/sec", "_Total");
+            _write = new PerformanceCounter("PhysicalDisk", "Disk Write Bytes/sec", "_Total");
+        }
+        catch (Exception ex)
+        {
+            // Any one missing leaves a null, so each run reports Unknown instead of failing.
+            logger.LogWarning(ex, "The disk performance counters are unavailable; the disk check will report Unknown.");
+        }
+    }
 
     public override string Name => "disk";
     public override string Type => "disk";

@@ -23,6 +23,16 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
     private readonly bool _hasThreshold;
     private readonly string[] _columns;
 
+    public LogDelimitedCheck(LogDelimitedCheckOptions options, ILogger<LogDelimitedCheck> logger)
+        : base(TimeSpan.FromSeconds(options.IntervalSeconds))
+    {
+        _options = options;
+        _logger = logger;
+        _hasThreshold = options.Threshold.Warn.HasValue || options.Threshold.Fail.HasValue;
+        // No configured columns means the default three.
+        _columns = options.Columns is { Length: > 0 } ? options.Columns : DefaultColumns;
+    }
+
     public override string Name => _options.Name;
     public override string Type => "log-delimited";
 
@@ -33,8 +43,8 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
         if (!File.Exists(path))
         {
             // How a missing file counts is configurable per check.
-            var status = _options.MissingFileIsHealthy ? CheckStatus.Healthy : CheckStatus.Degraded;
-            return Report(status, $"Log file not found: {path}", new { Path = path, FileName = fileName, Exists = false });
+            var missingStatus = _options.MissingFileIsHealthy ? CheckStatus.Healthy : CheckStatus.Degraded;
+            return Report(missingStatus, $"Log file not found: {path}", new { Path = path, FileName = fileName, Exists = false });
         }
 
         var columnCount = _columns.Length;

@@ -18,6 +18,15 @@ public sealed class LogFileCheck : MonitorCheckBase
     private readonly ILogger<LogFileCheck> _logger;
     private readonly bool _hasThreshold;
 
+    public LogFileCheck(LogFileCheckOptions options, ILogger<LogFileCheck> logger)
+        : base(TimeSpan.FromSeconds(options.IntervalSeconds))
+    {
+        _options = options;
+        _logger = logger;
+        // Without a Warn or Fail level the summary leaves out the threshold's reason.
+        _hasThreshold = options.Threshold.Warn.HasValue || options.Threshold.Fail.HasValue;
+    }
+
     public override string Name => _options.Name;
     public override string Type => "log-file";
 

@@ -86,7 +86,7 @@ public sealed class SqlFreshnessCheck : MonitorCheckBase
         // MIN, MAX or AVG over no rows yields DBNull, and null is handled the same way.
         if (value is null || value is DBNull)
         {
-            var emptyStatus = _options.EmptyResultIsHealthy ? CheckStatus.Healthy : CheckStatus.Failed;
+            var emptyStatus = _options.EmptyResultIsHealthy ? CheckStatus.Healthy : CheckStatus.Unhealthy;
             return Report(emptyStatus, $"No rows matched in {_options.Table}.",
                 Details(rows: 0, bad: bad));
         }

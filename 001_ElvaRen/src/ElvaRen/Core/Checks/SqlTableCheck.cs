@@ -24,6 +24,78 @@ public sealed class SqlTableCheck : MonitorCheckBase
     public override string Name => _options.Name;
     public override string Type => "sql-table";
 
+    protected override async Task<CheckResult> CheckAsync(CancellationToken ct)
+    {
+        await using var connection = new SqlConnection(_options.ConnectionString);
+        await connection.OpenAsync(ct).ConfigureAwait(false);
+
+        await using var command = connection.CreateCommand();
+        command.CommandText = _options.Query;
+        command.CommandTimeout = _options.TimeoutSeconds;
+
+        await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+        // Freshness is measured only when a timestamp column is named.
+        var freshness = string.IsNullOrWhiteSpace(_options.Freshness?.TimestampColumn) ? null : _options.Freshness;
+        var timeColumn = freshness is null ? -1 : reader.GetOrdinal(freshness.TimestampColumn);
+
+        var rows = new List<string[]>();
+        var truncated = false;
+        var worstAge = double.NegativeInfinity;
+        int overWarn = 0, overFail = 0;
+        while (await reader.ReadAsync(ct).ConfigureAwait(false))
+        {
+            // One row past MaxRows is read only to learn that there were more.
+            if (rows.Count >= _options.MaxRows)
+            {
+                truncated = true;
+                break;
+            }
+
+            var row = new string[columns.Length];
+            for (var i = 0; i < row.Length; i++)
+            {
+                row[i] = Stringify(reader.GetValue(i));
+            }
+            rows.Add(row);
+
+            if (freshness is null || !TryAgeMinutes(reader.GetValue(timeColumn), freshness.TimestampIsUtc, out var age))
+            {
+                continue;
+            }
+            // A row dated too far ahead is a bad date, not a reading. A BadDateAfterDays of zero
+            // or less turns that bound off.
+            if (freshness.BadDateAfterDays > 0 && age < -freshness.BadDateAfterDays * 1440.0)
+            {
+                continue;
+            }
+            worstAge = Math.Max(worstAge, age);
+            if (age > freshness.WarnMinutes) overWarn++;
+            if (age > freshness.FailMinutes) overFail++;
+        }
+
+        var count = _options.Threshold.Evaluate(rows.Count);
+        var (freshStatus, freshSummary) = EvaluateFreshness(freshness, worstAge, overWarn, overFail, rows.Count);
+        // Relies on CheckStatus values rising with severity.
+        var status = freshStatus > count.Status ? freshStatus : count.Status;
+        var summary = $"{rows.Count} row(s){(truncated ? " (truncated)" : "")} — {count.Reason}.";
+        if (freshSummary is not null)
+        {
+            summary += " " + freshSummary;
+        }
+
+        _logger.LogDebug("{Check}: {Summary}", Name, summary);
+        return Report(status, summary, new
+        {
+            columns,
+            rows,
+            rowCount = rows.Count,
+            truncated,
+            // Negative infinity (no row aged) can't go into JSON, so it goes out as null.
+            worstAgeMinutes = double.IsNegativeInfinity(worstAge) ? (double?)null : Math.Round(worstAge, 1)
+        });
+    }
+
     /// <summary>
     /// Maps table age against the freshness thresholds: Healthy while every row is within
     /// <see cref="TableFreshnessOptions.WarnMinutes"/>, Degraded while some are overdue beyond

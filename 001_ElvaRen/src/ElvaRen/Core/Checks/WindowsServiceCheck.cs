@@ -41,6 +41,37 @@ public sealed class WindowsServiceCheck : MonitorCheckBase
     public override string Name => _options.Name;
     public override string Type => "windows-service";
 
+    protected override Task<CheckResult> CheckAsync(CancellationToken ct)
+    {
+        var status = ReadStatus(out var installed);
+        var name = _options.ServiceName;
+        if (!installed)
+        {
+            return Task.FromResult(Report(CheckStatus.Unhealthy, $"Service {name} is not installed.",
+                new { ServiceName = name, Status = "NotInstalled", NonRunningSince = _nonRunningSince }));
+        }
+
+        CheckStatus result;
+        if (status == ServiceControllerStatus.Running)
+        {
+            _nonRunningSince = null;
+            result = CheckStatus.Healthy;
+        }
+        else
+        {
+            // Dated from the first run that saw it not running, so the grace counts from there.
+            _nonRunningSince ??= DateTimeOffset.UtcNow;
+            var withinGrace = DateTimeOffset.UtcNow - _nonRunningSince.Value <= _grace;
+            // A service mid-transition stays Degraded however long it takes to settle.
+            result = withinGrace || TransitionalStates.Contains(status) ? CheckStatus.Degraded : CheckStatus.Unhealthy;
+        }
+
+        var summary = $"Service {name} is {status}.";
+        _logger.LogDebug("{Check}: {Summary}", Name, summary);
+        return Task.FromResult(Report(result, summary,
+            new { ServiceName = name, Status = status.ToString(), NonRunningSince = _nonRunningSince }));
+    }
+
     /// <summary>
     /// Reads the service's current status. <paramref name="installed"/> is false, and the
     /// status is the default value, when the service does not exist.

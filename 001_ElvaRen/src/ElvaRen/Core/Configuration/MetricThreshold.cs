@@ -34,12 +34,12 @@ public sealed class MetricThreshold
         // set, every value is healthy.
         if (Fail.HasValue && Breaches(value, Fail.Value, FailUpper))
         {
-            return new(CheckStatus.Fail, $"{value:0.##} {Describe(Fail.Value, FailUpper)} (fail)");
+            return new(CheckStatus.Unhealthy, $"{value:0.##} {Describe(Fail.Value, FailUpper)} (fail)");
         }
 
         if (Warn.HasValue && Breaches(value, Warn.Value, WarnUpper))
         {
-            return new(CheckStatus.Warn, $"{value:0.##} {Describe(Warn.Value, WarnUpper)} (warn)");
+            return new(CheckStatus.Degraded, $"{value:0.##} {Describe(Warn.Value, WarnUpper)} (warn)");
         }
 
         return new(CheckStatus.Healthy, "within thresholds");

@@ -161,6 +161,8 @@ public static class CashRallatoLocator
 
     private static string? ReadServiceImagePath()
     {
+        // Without a Windows registry there is no key to read, which is a missing service too.
+        if (!OperatingSystem.IsWindows()) return null;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName);
