@@ -22,9 +22,16 @@ public sealed class Agent : IDisposable
     /// <summary>Runs one command-line step to its end.</summary>
     public (int Exit, string Out, string Err) Run(params string[] args) => RunWith(null, args);
 
-    public (int Exit, string Out, string Err) RunWith(IDictionary<string, string?>? environment, params string[] args)
+    /// <summary>Runs one step as the unprivileged account (nobody), through setpriv.</summary>
+    public (int Exit, string Out, string Err) RunUnprivileged(params string[] args) =>
+        RunWith(null, ["--reuid=65534", "--regid=65534", "--clear-groups", "dotnet", Exe, .. args], "setpriv");
+
+    public (int Exit, string Out, string Err) RunWith(IDictionary<string, string?>? environment, params string[] args) =>
+        RunWith(environment, ["dotnet", Exe, .. args], null);
+
+    private static (int Exit, string Out, string Err) RunWith(IDictionary<string, string?>? environment, string[] command, string? runner)
     {
-        using var process = Start(args, environment);
+        using var process = Start(runner is null ? command : [runner, .. command], environment);
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(120_000)) process.Kill(true);
@@ -36,7 +43,7 @@ public sealed class Agent : IDisposable
     {
         port = port == 0 ? FreePort() : port;
         File.WriteAllText(ConfigPath, config.Replace("{PORT}", port.ToString()));
-        _console = Start(["--console", "--data-folder", DataFolder], null);
+        _console = Start(["dotnet", Exe, "--console", "--data-folder", DataFolder], null);
         _console.OutputDataReceived += (_, _) => { };
         _console.ErrorDataReceived += (_, _) => { };
         _console.BeginOutputReadLine();
@@ -75,11 +82,10 @@ public sealed class Agent : IDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    private static Process Start(string[] args, IDictionary<string, string?>? environment)
+    private static Process Start(string[] command, IDictionary<string, string?>? environment)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        info.ArgumentList.Add(Exe);
-        foreach (var arg in args) info.ArgumentList.Add(arg);
+        var info = new ProcessStartInfo(command[0]) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        foreach (var arg in command[1..]) info.ArgumentList.Add(arg);
         if (environment is not null)
             foreach (var (key, value) in environment) info.Environment[key] = value;
         return Process.Start(info)!;
