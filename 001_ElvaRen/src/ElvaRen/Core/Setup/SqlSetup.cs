@@ -16,7 +16,7 @@ public static class SqlSetup
     /// <summary>
     /// The server holding the CashRallato database: the one given, else the local default instance,
     /// then SQLEXPRESS. Null when none holds it. A server that can't be reached is passed over, but
-    /// when none could be, its error is thrown for the caller to report.
+    /// when none could be, its error is thrown for the caller to report; so is a server's refusal.
     /// </summary>
     /// <param name="looked">The servers tried, for the "not found" message.</param>
     public static SqlTarget? FindTarget(string? server, string? database, SqlAdmin? admin, out string looked)
@@ -24,7 +24,7 @@ public static class SqlSetup
         var servers = string.IsNullOrWhiteSpace(server) ? ["localhost", @".\SQLEXPRESS"] : new[] { server.Trim() };
         looked = string.Join(", ", servers);
 
-        SqlException? lastError = null;
+        SqlException? lastError = null, refused = null;
         var reached = false;
         foreach (var candidate in servers)
         {
@@ -37,10 +37,16 @@ public static class SqlSetup
             }
             catch (SqlException ex)
             {
+                // Below class 20 the server itself answered (a login refused, say): it was reached,
+                // and its answer is what the caller needs to hear.
+                if (ex.Class < 20)
+                    refused ??= ex;
                 lastError = ex;
             }
         }
 
+        if (refused is not null)
+            throw refused;
         if (!reached && lastError is not null)
             throw lastError;
         return null;
