@@ -5,7 +5,7 @@ using Xunit;
 namespace ElvaRen.Tests;
 
 /// <summary>The SQL checks against a database on the SQL Server stand-in.</summary>
-public sealed class SqlCheckTests(SqlCheckTests.Readings _) : IDisposable, IClassFixture<SqlCheckTests.Readings>
+public sealed class SqlCheckTests : IDisposable, IClassFixture<SqlCheckTests.Readings>
 {
     private const string Database = "elvaren_checks";
     private readonly string _folder = Directory.CreateTempSubdirectory("elvaren-sql-").FullName;
