@@ -119,8 +119,34 @@ public sealed class LogJsonCheck : MonitorCheckBase
     /// </summary>
     private bool TryParseLine(string line, out DateTimeOffset when, out string[] row)
     {
-        when = default;
         row = [];
+        using var document = ParseTimed(line, _options.TimeField, out when);
+        if (document is null)
+        {
+            return false;
+        }
+
+        var root = document.RootElement;
+        row = new string[_columns.Length];
+        row[0] = when.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        // A field missing from the line is an empty cell; a non-string value keeps its JSON text.
+        for (var i = 1; i < row.Length; i++)
+        {
+            row[i] = !root.TryGetProperty(_columns[i], out var value) ? ""
+                : value.ValueKind == JsonValueKind.String ? value.GetString()!
+                : value.ValueKind == JsonValueKind.Null ? ""
+                : value.GetRawText();
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// One log line as a JSON object with its time, or null when it isn't one or its time field is
+    /// missing or not a date. The caller disposes the document. Shared with the log-metrics check.
+    /// </summary>
+    internal static JsonDocument? ParseTimed(string line, string timeField, out DateTimeOffset when)
+    {
+        when = default;
         JsonDocument document;
         try
         {
@@ -128,32 +154,20 @@ public sealed class LogJsonCheck : MonitorCheckBase
         }
         catch (JsonException)
         {
-            return false;
+            return null;
         }
 
-        using (document)
+        var root = document.RootElement;
+        // A time with no offset is read as this machine's local time.
+        if (root.ValueKind == JsonValueKind.Object
+            && root.TryGetProperty(timeField, out var time)
+            && time.ValueKind == JsonValueKind.String
+            && DateTimeOffset.TryParse(time.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out when))
         {
-            var root = document.RootElement;
-            // A time with no offset is read as this machine's local time.
-            if (root.ValueKind != JsonValueKind.Object
-                || !root.TryGetProperty(_options.TimeField, out var time)
-                || time.ValueKind != JsonValueKind.String
-                || !DateTimeOffset.TryParse(time.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out when))
-            {
-                return false;
-            }
-
-            row = new string[_columns.Length];
-            row[0] = when.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            // A field missing from the line is an empty cell; a non-string value keeps its JSON text.
-            for (var i = 1; i < row.Length; i++)
-            {
-                row[i] = !root.TryGetProperty(_columns[i], out var value) ? ""
-                    : value.ValueKind == JsonValueKind.String ? value.GetString()!
-                    : value.ValueKind == JsonValueKind.Null ? ""
-                    : value.GetRawText();
-            }
-            return true;
+            return document;
         }
+
+        document.Dispose();
+        return null;
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ElvaRen.Core.Configuration;
@@ -90,39 +89,21 @@ public sealed class LogMetricsCheck : MonitorCheckBase
     /// </summary>
     private static bool TryParseLine(string line, string? alertField, out DateTimeOffset when, out double alerts)
     {
-        when = default;
         alerts = 0;
-        JsonDocument document;
-        try
-        {
-            document = JsonDocument.Parse(line);
-        }
-        catch (JsonException)
+        using var document = LogJsonCheck.ParseTimed(line, "time", out when);
+        if (document is null)
         {
             return false;
         }
 
-        using (document)
+        if (alertField is null)
         {
-            var root = document.RootElement;
-            // A time with no offset is read as this machine's local time.
-            if (root.ValueKind != JsonValueKind.Object
-                || !root.TryGetProperty("time", out var time)
-                || time.ValueKind != JsonValueKind.String
-                || !DateTimeOffset.TryParse(time.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out when))
-            {
-                return false;
-            }
-
-            if (alertField is null)
-            {
-                alerts = 1;
-            }
-            else if (root.TryGetProperty(alertField, out var field) && field.ValueKind == JsonValueKind.Number)
-            {
-                alerts = field.GetDouble();
-            }
-            return true;
+            alerts = 1;
         }
+        else if (document.RootElement.TryGetProperty(alertField, out var field) && field.ValueKind == JsonValueKind.Number)
+        {
+            alerts = field.GetDouble();
+        }
+        return true;
     }
 }
