@@ -205,6 +205,9 @@ internal sealed partial class Session(TcpClient client, X509Certificate2 certifi
         (e as PostgresException)?.SqlState switch
         {
             "28P01" or "28000" => (18456, 14, $"Login failed for user '{_user}'."),
+            // Npgsql refuses an empty password itself, before PostgreSQL answers; SQL Server refuses it as any wrong one.
+            null when e.Message.StartsWith("No password has been provided", StringComparison.Ordinal)
+                => (18456, 14, $"Login failed for user '{_user}'."),
             "3D000" => (4060, 11, $"Cannot open database \"{database}\" requested by the login. The login failed."),
             "42501" => (229, 14, ((PostgresException)e).MessageText),
             "42P01" => (208, 16, MissingRelation().Replace(((PostgresException)e).MessageText, "Invalid object name '$1'.")),

@@ -7,11 +7,16 @@ namespace ElvaRen.Tests;
 /// --configure on a PC with CashRallato in /CashRallato and its database on the SQL Server stand-in,
 /// set up as the sa login.
 /// </summary>
+[Collection("product registry")]
 public sealed class ConfigureTests : IClassFixture<ConfigureTests.Site>
 {
     /// <summary>The CashRallato install and database the setup finds.</summary>
-    public sealed class Site
+    public sealed class Site : IDisposable
     {
+        // A /CashRallato this fixture made is removed again, so no later --configure on this
+        // machine finds a CashRallato that was never installed.
+        private readonly bool _made = !Directory.Exists("/CashRallato");
+
         public Site()
         {
             Directory.CreateDirectory("/CashRallato/Logs");
@@ -21,6 +26,11 @@ public sealed class ConfigureTests : IClassFixture<ConfigureTests.Site>
                 INSERT INTO dbo.Egm VALUES (1, 'S-1', 'Floor 1', NULL), (2, 'LC-2', 'Link controller', NULL), (3, 'S-3', 'Floor 2', 'M3');
                 INSERT INTO dbo.MeterData VALUES (1, now() at time zone 'utc' - interval '5 minutes'), (3, now() at time zone 'utc');
                 """);
+        }
+
+        public void Dispose()
+        {
+            if (_made) Directory.Delete("/CashRallato", true);
         }
     }
 
@@ -91,6 +101,11 @@ public sealed class ConfigureTests : IClassFixture<ConfigureTests.Site>
         Assert.Equal(0, exit);
         Assert.Contains("Login failed for user 'sa'", output);
         Assert.Contains("-SqlAdminUser sa", output);
+
+        // No password in the environment and input redirected: no prompt, and an empty password is refused alike.
+        (exit, output, _) = agent.Run("--configure", "--data-folder", agent.DataFolder, "--sql-admin-user", "sa");
+        Assert.Equal(0, exit);
+        Assert.Contains("Login failed for user 'sa'", output);
 
         (exit, output, _) = Configure(agent, "--sql-server", "127.0.0.1,1", "--port", "5200");
         Assert.Equal(0, exit);

@@ -3,12 +3,27 @@ using Xunit;
 
 namespace ElvaRen.Tests;
 
+/// <summary>
+/// The tests that write the machine's one product registry entry run one at a time, so none reads
+/// another's. A PRIROBEX folder the registry made during them is removed when they end.
+/// </summary>
+[CollectionDefinition("product registry")]
+public sealed class ProductRegistry : ICollectionFixture<ProductRegistry>, IDisposable
+{
+    public static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRIROBEX");
+    private readonly bool _made = !Directory.Exists(Folder);
+
+    public void Dispose()
+    {
+        if (_made && Directory.Exists(Folder)) Directory.Delete(Folder, true);
+    }
+}
+
 /// <summary>The install steps as the installer runs them: --register, --unregister and the plain options.</summary>
 [Collection("product registry")]
 public sealed class InstallTests
 {
-    private static readonly string Entry = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRIROBEX", "products", "ElvaRen.json");
+    private static readonly string Entry = Path.Combine(ProductRegistry.Folder, "products", "ElvaRen.json");
 
     [Fact]
     public void Register_SecuresSeedsAndRegisters_AndKeepsEverythingTheSecondTime()

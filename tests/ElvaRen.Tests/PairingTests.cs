@@ -20,6 +20,16 @@ public sealed class PairingTests(PeerHost peer) : IClassFixture<PeerHost>
 
     private static string FromPeer(string url) => url.Replace("127.0.0.1", PeerHost.AgentAddress);
 
+    /// <summary>
+    /// The pairing code from state.json. The agent's first tick makes it, after the first state.json
+    /// (which has none) is written, so this waits for it.
+    /// </summary>
+    private static string PairingCode(Agent agent)
+    {
+        Agent.WaitFor(() => agent.State()?["pairingCode"] is not null);
+        return (string)agent.State()!["pairingCode"]!;
+    }
+
     [Fact]
     public async Task ThisPc_PairsWithoutACode_AndOnlyTheCurrentKeyRotates()
     {
@@ -59,7 +69,7 @@ public sealed class PairingTests(PeerHost peer) : IClassFixture<PeerHost>
         Assert.Equal(403, status);
         Assert.Contains("code-required", body);
 
-        var code = (string)agent.State()!["pairingCode"]!;
+        var code = PairingCode(agent);
         var wrong = code == "000000" ? "111111" : "000000";
         for (var i = 1; i <= 5; i++)
             Assert.Equal(403, peer.Request("POST", url + "/api/pair", $$"""{"code":"{{wrong}}"}""").Status);
@@ -72,7 +82,7 @@ public sealed class PairingTests(PeerHost peer) : IClassFixture<PeerHost>
     {
         using var agent = new Agent();
         var url = FromPeer(agent.StartConsole(Config()));
-        var code = (string)agent.State()!["pairingCode"]!;
+        var code = PairingCode(agent);
 
         var (status, body) = peer.Request("POST", url + "/api/pair", $$"""{"code":"{{code[..3]}}-{{code[3..]}}"}""");
 
