@@ -20,7 +20,6 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
 
     private readonly LogDelimitedCheckOptions _options;
     private readonly ILogger<LogDelimitedCheck> _logger;
-    private readonly bool _hasThreshold;
     private readonly string[] _columns;
 
     public LogDelimitedCheck(LogDelimitedCheckOptions options, ILogger<LogDelimitedCheck> logger)
@@ -28,7 +27,6 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
     {
         _options = options;
         _logger = logger;
-        _hasThreshold = options.Threshold.Warn.HasValue || options.Threshold.Fail.HasValue;
         // No configured columns means the default three.
         _columns = options.Columns is { Length: > 0 } ? options.Columns : DefaultColumns;
     }
@@ -96,19 +94,32 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
             matches.Add((when, row));
         }
 
+        var (status, summary, details) = WindowResult(matches, futureEntries, _options.WindowHours, _options.MaxRows, _options.Threshold, path, fileName, _columns);
+        _logger.LogDebug("{Check}: {Summary}", Name, summary);
+        return Report(status, summary, details);
+    }
+
+    /// <summary>
+    /// The result for the entries found in the window: the count against the threshold, the newest
+    /// rows first, and future-dated entries said and marked. Shared with the log-json check, which
+    /// finds its entries in JSON lines.
+    /// </summary>
+    internal static (CheckStatus Status, string Summary, object Details) WindowResult(
+        List<(DateTimeOffset When, string[] Row)> matches, int futureEntries, int windowHours, int maxRows,
+        MetricThreshold metricThreshold, string path, string fileName, string[] columns)
+    {
         // Sorted only after the whole file is read, because file order is not taken to be time
         // order.
         matches.Sort((a, b) => b.When.CompareTo(a.When)); // newest first
         var hitCount = matches.Count;
         // Truncated compares against the raw MaxRows, while Take shows at least one row, so a
         // MaxRows of 0 still shows the newest row.
-        var truncated = hitCount > _options.MaxRows;
-        var rows = matches.Take(Math.Max(1, _options.MaxRows)).Select(m => m.Row).ToList();
+        var truncated = hitCount > maxRows;
+        var rows = matches.Take(Math.Max(1, maxRows)).Select(m => m.Row).ToList();
 
         // The threshold sees every hit in the window, not just the rows shown.
-        var threshold = _options.Threshold.Evaluate(hitCount);
-        var windowHours = _options.WindowHours;
-        var summary = _hasThreshold
+        var threshold = metricThreshold.Evaluate(hitCount);
+        var summary = metricThreshold.Warn.HasValue || metricThreshold.Fail.HasValue
             ? $"{hitCount} event(s) in the last {windowHours}h — {threshold.Reason}."
             : $"{hitCount} event(s) in the last {windowHours}h.";
         var status = threshold.Status;
@@ -124,9 +135,7 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
             }
         }
 
-        _logger.LogDebug("{Check}: {Summary}", Name, summary);
-
-        return Report(status, summary, new
+        return (status, summary, new
         {
             Path = path,
             FileName = fileName,
@@ -134,7 +143,7 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
             Count = hitCount,
             FutureEntries = futureEntries,
             Truncated = truncated,
-            Columns = _columns,
+            Columns = columns,
             Rows = rows
         });
     }

@@ -19,7 +19,6 @@ public sealed class LogJsonCheck : MonitorCheckBase
 {
     private readonly LogJsonCheckOptions _options;
     private readonly ILogger<LogJsonCheck> _logger;
-    private readonly bool _hasThreshold;
     private readonly string[] _columns;
 
     public LogJsonCheck(LogJsonCheckOptions options, ILogger<LogJsonCheck> logger)
@@ -27,7 +26,6 @@ public sealed class LogJsonCheck : MonitorCheckBase
     {
         _options = options;
         _logger = logger;
-        _hasThreshold = options.Threshold.Warn.HasValue || options.Threshold.Fail.HasValue;
         // The time always comes first, then the configured fields in their order.
         _columns = [options.TimeField, .. options.Fields];
     }
@@ -73,44 +71,9 @@ public sealed class LogJsonCheck : MonitorCheckBase
             matches.Add((when, row));
         }
 
-        // File order is not taken to be time order.
-        matches.Sort((a, b) => b.When.CompareTo(a.When)); // newest first
-        var hitCount = matches.Count;
-        // As in the delimited check, a MaxRows of 0 still shows the newest row.
-        var truncated = hitCount > _options.MaxRows;
-        var rows = matches.Take(Math.Max(1, _options.MaxRows)).Select(m => m.Row).ToList();
-
-        // The threshold sees every hit in the window, not just the rows shown.
-        var threshold = _options.Threshold.Evaluate(hitCount);
-        var windowHours = _options.WindowHours;
-        var summary = _hasThreshold
-            ? $"{hitCount} event(s) in the last {windowHours}h — {threshold.Reason}."
-            : $"{hitCount} event(s) in the last {windowHours}h.";
-        var status = threshold.Status;
-
-        if (futureEntries > 0)
-        {
-            summary += $" {futureEntries} event(s) dated more than a day in the future (a bad date) left out.";
-            // Future dates lift only Healthy to Degraded and never lower a worse status.
-            if (status == CheckStatus.Healthy)
-            {
-                status = CheckStatus.Degraded;
-            }
-        }
-
+        var (status, summary, details) = LogDelimitedCheck.WindowResult(matches, futureEntries, _options.WindowHours, _options.MaxRows, _options.Threshold, path, fileName, _columns);
         _logger.LogDebug("{Check}: {Summary}", Name, summary);
-
-        return Report(status, summary, new
-        {
-            Path = path,
-            FileName = fileName,
-            WindowHours = windowHours,
-            Count = hitCount,
-            FutureEntries = futureEntries,
-            Truncated = truncated,
-            Columns = _columns,
-            Rows = rows
-        });
+        return Report(status, summary, details);
     }
 
     /// <summary>
