@@ -172,7 +172,8 @@ public sealed class CheckTests : IDisposable
     {
         var stamp = DateTime.Now.AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss");
         var delimited = Write("tx.log", $"{stamp} - Till 1 - paid", $"{stamp} - Till 2 - refunded", "garbage");
-        var events = Write("ssm.log", $"{stamp} - CashRallato Service - AwaitingIntervention: gave up after 3 restarts");
+        var events = Write("ssm.log", $"{stamp} - CashRallato Service - AwaitingIntervention: gave up after 3 restarts",
+            $"{stamp} - Till Service - Crashed: exit code 1", $"{stamp} - Till Service - Restarted: after 1 attempt");
 
         var results = await Run($$"""
             {
@@ -184,6 +185,9 @@ public sealed class CheckTests : IDisposable
         Assert.Equal(CheckStatus.Unhealthy, results["tx"].Status);
         Assert.StartsWith("2 ", results["tx"].Summary);
         Assert.Equal(CheckStatus.Unhealthy, results["ssm"].Status);
+        // A crash and its restart in the same second: the later line is the newer event.
+        var rows = JsonNode.Parse(results["ssm"].DetailsJson!)!["rows"]!.AsArray();
+        Assert.Equal("Running", (string?)rows.Single(r => (string?)r![0] == "Till Service")![1]);
     }
 
     [Fact]

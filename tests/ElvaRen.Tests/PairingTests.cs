@@ -8,13 +8,13 @@ namespace ElvaRen.Tests;
 /// <summary>POST /api/pair and the API key, from this PC and from a second host.</summary>
 public sealed class PairingTests(PeerHost peer) : IClassFixture<PeerHost>
 {
-    private static string Config(string allowFrom = "") => $$"""
+    private static string Config(string allowFrom = "", string monitor = "") => $$"""
         {
           // paired by the Fleet Monitor
           "Urls": "http://0.0.0.0:{PORT}",
           "ApiKey": "",
           "Pairing": { "AllowFrom": [ {{allowFrom}} ] },
-          "Monitor": { }
+          "Monitor": { {{monitor}} }
         }
         """;
 
@@ -94,9 +94,16 @@ public sealed class PairingTests(PeerHost peer) : IClassFixture<PeerHost>
     public void AnAllowedAddress_PairsWithoutACode()
     {
         using var agent = new Agent();
-        var url = FromPeer(agent.StartConsole(Config($"\"{PeerHost.PeerAddress}\"")));
+        // An empty label holds the same text as the empty ApiKey, and must stay empty.
+        var url = FromPeer(agent.StartConsole(Config($"\"{PeerHost.PeerAddress}\"",
+            """ "VersionChecks": [ { "Name": "versions", "Targets": [ { "Label": "", "Path": "/etc/hostname" } ] } ] """)));
 
-        Assert.Equal(200, peer.Request("POST", url + "/api/pair").Status);
+        var (status, body) = peer.Request("POST", url + "/api/pair");
+
+        Assert.Equal(200, status);
+        var config = File.ReadAllText(agent.ConfigPath);
+        Assert.Contains($"\"ApiKey\": \"{(string)JsonNode.Parse(body)!["apiKey"]!}\"", config);
+        Assert.Contains("\"Label\": \"\"", config);
     }
 
     [Fact]

@@ -20,8 +20,9 @@ public static class JsonConfigEdit
 	/// <summary>
 	/// Sets a top-level string property and returns the edited text. Where the
 	/// property already holds a string the edit is textual, so every comment
-	/// and the file's own layout survive. A value equal to what is already
-	/// there leaves the text untouched.
+	/// and the file's own layout survive, unless the same text stands in
+	/// another place too: that place keeps it, and the file is re-serialised.
+	/// A value equal to what is already there leaves the text untouched.
 	/// </summary>
 	public static string SetTopLevelString(string json, string name, string value)
 	{
@@ -35,7 +36,7 @@ public static class JsonConfigEdit
 		// untouched.
 		if (root[name] is JsonValue current && current.TryGetValue<string>(out var existing) && existing == value)
 			return json;
-		// Only this branch re-serialises the whole file, so comments and layout are lost.
+		// This branch re-serialises the whole file, so comments and layout are lost.
 		root[name] = value;
 		return Save(root);
 	}

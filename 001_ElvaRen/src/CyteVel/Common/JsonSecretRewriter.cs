@@ -33,8 +33,8 @@ public static class JsonSecretRewriter
 
       Walk(root, "", (path, name, value) =>
       {
-         // A value is identified by its text, so two places holding the same
-         // value get the same replacement: the text edit cannot tell them apart.
+         // A value is identified by its text, so two places the transform replaces get the
+         // same replacement: the text edit cannot tell them apart.
          if (!replacements.TryGetValue(value, out var revealed))
          {
             revealed = transform(path, name, value);
@@ -43,6 +43,9 @@ public static class JsonSecretRewriter
             if (revealed is null || revealed == value) return null;
             replacements[value] = revealed;
          }
+         // A place the transform leaves keeps its value though the same text is replaced
+         // elsewhere; uncounted, it fails the text edit's count, so the fallback carries the tree.
+         else if (transform(path, name, value) is not { } next || next == value) return null;
          // Tree occurrences, checked later against the text. A secret held in two properties
          // counts 2, and its literal must then appear exactly twice in the file.
          occurrences[value] = occurrences.GetValueOrDefault(value) + 1;

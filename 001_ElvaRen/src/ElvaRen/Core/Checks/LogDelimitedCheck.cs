@@ -108,6 +108,8 @@ public sealed class LogDelimitedCheck : MonitorCheckBase
         List<(DateTimeOffset When, string[] Row)> matches, int futureEntries, int windowHours, int maxRows,
         MetricThreshold metricThreshold, string path, string fileName, string[] columns)
     {
+        // The window read, as at the cutoff: at least one hour.
+        windowHours = Math.Max(1, windowHours);
         // Sorted only after the whole file is read, because file order is not taken to be time
         // order.
         matches.Sort((a, b) => b.When.CompareTo(a.When)); // newest first

@@ -84,9 +84,10 @@ public sealed class ServiceEventsCheck : MonitorCheckBase
             if (string.Equals(group.Key, _options.MonitorServiceName, StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            // OrderByDescending is stable: events stamped in the same second keep read order,
-            // archive before live log, earlier line before later.
-            var newestFirst = group.OrderByDescending(e => e.When).ToList();
+            // Read order is reversed first and OrderByDescending is stable, so events stamped in
+            // the same second stand newest first too: live log before archive, later line before
+            // earlier.
+            var newestFirst = group.Reverse().OrderByDescending(e => e.When).ToList();
             // Every group holds at least one event, so newestFirst[0] exists. A service whose
             // latest event falls before the window is left out entirely, not reported as healthy.
             if (newestFirst[0].When < cutoff)
