@@ -71,6 +71,22 @@ public sealed class ServiceTests
         Assert.Equal(2, (int)agent.State()!["checksConfigured"]!);
     }
 
+    [Fact]
+    public void ACheckWithAZeroInterval_DoesNotStopTheNextReload()
+    {
+        using var agent = new Agent();
+        var log = Path.Combine(agent.DataFolder, "app.log");
+        File.WriteAllText(log, "");
+        string Versions(int seconds) => $$""", "VersionChecks": [ { "Name": "versions", "IntervalSeconds": {{seconds}}, "Targets": [ { "Path": {{JsonValue.Create(log).ToJsonString()}} } ] } ]""";
+        agent.StartConsole(Config(log, Versions(0)));
+        agent.CheckState("errors");
+        var port = new Uri((string)agent.State()!["urls"]!).Port;
+
+        File.WriteAllText(agent.ConfigPath, Config(log, Versions(60)).Replace("{PORT}", port.ToString()));
+
+        Assert.Equal("versions", (string?)agent.CheckState("versions")["type"]);
+    }
+
     [Theory]
     [InlineData(null, "was not found")]
     [InlineData("{ \"Monitor\": { \"LogFileCheck\": 5 } }", "LogFileCheck")]

@@ -27,7 +27,8 @@ public sealed class CheckRunner
     private CancellationTokenSource? _loopsCts;
 
     /// <summary>
-    /// Held across a whole ReplaceAsync, so two config changes can't interleave.
+    /// Held across a whole ReplaceAsync or StopAsync, so two config changes, or a change and the
+    /// service's stop, can't interleave.
     /// </summary>
     private readonly SemaphoreSlim _replaceGate = new(1, 1);
     private Task _loops = Task.CompletedTask;
@@ -88,9 +89,15 @@ public sealed class CheckRunner
     }
 
     /// <summary>
-    /// Stops whatever loops are running, for the service's own stop.
+    /// Stops whatever loops are running, for the service's own stop. Takes the replace gate, so a
+    /// config reload still under way finishes first.
     /// </summary>
-    public Task StopAsync() => StopLoopsAsync();
+    public async Task StopAsync()
+    {
+        await _replaceGate.WaitAsync().ConfigureAwait(false);
+        try { await StopLoopsAsync().ConfigureAwait(false); }
+        finally { _replaceGate.Release(); }
+    }
 
     private async Task StopLoopsAsync()
     {
@@ -112,6 +119,12 @@ public sealed class CheckRunner
         catch (TimeoutException)
         {
             // A wedged check can be passed by without stopping the service.
+        }
+        catch (Exception ex)
+        {
+            // A loop that failed (an Interval of zero or less) has ended already, and must not
+            // keep the runner from being stopped or replaced.
+            _logger.LogError(ex, "A check's loop failed");
         }
         _loopsCts.Dispose();
         _loopsCts = null;
