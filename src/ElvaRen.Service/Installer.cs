@@ -30,7 +30,7 @@ internal static class Installer
         if (!InstallSteps.RequireAdministrator()) return 1;
 
         // ProcessPath can be null, so the exe name under the base directory stands in.
-        var exePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ElvaRen.Service.exe");
+        var exePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AgentProduct.ServiceExeName);
         // Secured before seeding, so config.json is created inside a folder that already carries
         // the ACLs.
         if (!InstallSteps.SecureDataFolder(paths.DataFolder)) return 1;
@@ -38,7 +38,7 @@ internal static class Installer
 
         // The protector name must match the one ImportLegacy and Configure use, or the stored SQL
         // password won't decrypt.
-        var store = new AgentConfigStore(paths, new SecretProtector("ElvaRen"), NullLogger<AgentConfigStore>.Instance);
+        var store = new AgentConfigStore(paths, new SecretProtector(AgentProduct.ProductId), NullLogger<AgentConfigStore>.Instance);
         if (store.Refresh())
         {
             InstallSteps.Ok("config.json loads cleanly");
@@ -49,22 +49,22 @@ internal static class Installer
             InstallSteps.Warning("config.json does not load, so the service will not start until it is fixed: " + store.Error);
         }
 
-        InstallSteps.EnsureEventSource("PRIROBEX ElvaRen");
+        InstallSteps.EnsureEventSource(AgentProduct.EventLogSource);
 
-        var shortcut = InstallSteps.CreateShortcut("PRIROBEX ElvaRen", exePath, "Watches this site's CashRallato services, logs and database, and reports their health to the PRIROBEX CyteVel Monitor.");
-        var baseUrl = UrlHelper.ToLoopback(store.Current?.EffectiveUrls ?? "http://localhost:5099");
+        var shortcut = InstallSteps.CreateShortcut(AgentProduct.ProductName, exePath, AgentProduct.Description);
+        var baseUrl = UrlHelper.ToLoopback(store.Current?.EffectiveUrls ?? AgentProduct.DefaultUrls);
 
         InstallSteps.Register(new PrirobexRegistryEntry
         {
-            ProductId = "ElvaRen",
-            ProductName = "PRIROBEX ElvaRen",
-            ShortCode = "TFA",
-            Description = "Watches this site's CashRallato services, logs and database, and reports their health to the PRIROBEX CyteVel Monitor.",
-            Kind = "service",
+            ProductId = AgentProduct.ProductId,
+            ProductName = AgentProduct.ProductName,
+            ShortCode = AgentProduct.ShortCode,
+            Description = AgentProduct.Description,
+            Kind = PrirobexProductKind.Service,
             Version = AppVersion.Running,
             InstallFolder = AppVersion.InstallDirectory,
             ExePath = exePath,
-            ServiceName = "PRIROBEXElvaRen",
+            ServiceName = AgentProduct.ServiceName,
             DataFolder = paths.DataFolder,
             StatusFile = paths.StatePath,
             HealthUrl = $"{baseUrl}/health",
@@ -82,21 +82,21 @@ internal static class Installer
         // This is the method's only output, so stdout holds just this JSON record.
         Console.WriteLine(JsonSerializer.Serialize(new
         {
-            productId = "ElvaRen",
-            productName = "PRIROBEX ElvaRen",
-            shortCode = "TFA",
-            serviceName = "PRIROBEXElvaRen",
-            serviceExeName = "ElvaRen.Service.exe",
-            description = "Watches this site's CashRallato services, logs and database, and reports their health to the PRIROBEX CyteVel Monitor.",
+            productId = AgentProduct.ProductId,
+            productName = AgentProduct.ProductName,
+            shortCode = AgentProduct.ShortCode,
+            serviceName = AgentProduct.ServiceName,
+            serviceExeName = AgentProduct.ServiceExeName,
+            description = AgentProduct.Description,
             version = AppVersion.Running,
             installFolder = AgentProduct.DefaultInstallFolder,
             dataFolder = paths.DataFolder,
-            legacyServiceName = "RallatoHealthMonitor",
+            legacyServiceName = AgentProduct.LegacyServiceName,
             configure = true,
             prerequisite = new
             {
-                serviceName = "PRIROBEXServiceMonitor",
-                minVersion = "1.2.0",
+                serviceName = AgentProduct.RequiredSsmService,
+                minVersion = AgentProduct.RequiredSsmVersion,
                 reason = "PRIROBEX Service Monitor only logs \"Started\" from 1.2.0. With an older one, every daily scheduled restart leaves the site reading Degraded for most of the day.",
             },
         }, JsonFile.Options));
@@ -125,7 +125,7 @@ internal static class Installer
             exampleJson = File.ReadAllText(examplePath);
         }
 
-        var protector = new SecretProtector("ElvaRen");
+        var protector = new SecretProtector(AgentProduct.ProductId);
         // The callback encrypts the connection string with the same protector the store below
         // decrypts with.
         var steps = LegacyImport.Import(legacyInstallFolder, paths, exampleJson,
@@ -157,7 +157,7 @@ internal static class Installer
         Console.WriteLine($"PRIROBEX ElvaRen {AppVersion.Running}: setting up for this PC");
         if (!InstallSteps.RequireAdministrator()) return 1;
 
-        var protector = new SecretProtector("ElvaRen");
+        var protector = new SecretProtector(AgentProduct.ProductId);
         var steps = AgentSetup.Run(paths, options, protector);
 
         foreach (var step in steps) step.Print();
@@ -234,8 +234,8 @@ internal static class Installer
         if (!InstallSteps.RequireAdministrator()) return 1;
 
         // The name must match the one given to CreateShortcut in Register.
-        InstallSteps.RemoveShortcut("PRIROBEX ElvaRen");
-        InstallSteps.Unregister("ElvaRen");
+        InstallSteps.RemoveShortcut(AgentProduct.ProductName);
+        InstallSteps.Unregister(AgentProduct.ProductId);
 
         Console.WriteLine();
         Console.WriteLine("Kept: " + paths.DataFolder);

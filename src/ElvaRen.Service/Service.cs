@@ -26,7 +26,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 // Without sources, appsettings files, environment variables and the command line are never read.
 // Settings come only from AgentConfigStore.
 builder.Configuration.Sources.Clear();
-builder.Host.UseWindowsService(_ => _.ServiceName = "PRIROBEXElvaRen");
+builder.Host.UseWindowsService(options => options.ServiceName = AgentProduct.ServiceName);
 
 // Removes the default providers, so the Event Log gets only the filtered provider added below, and
 // only when running as a service.
@@ -34,20 +34,20 @@ builder.Logging.ClearProviders();
 builder.Logging.SetMinimumLevel(LogLevel.Information);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.Logging.AddFilter("System.Net.Http", LogLevel.Warning);
-builder.Logging.AddProvider(new CyteVel.Common.FileLoggerProvider(paths.LogFolder, "tfa", LogLevel.Information));
+builder.Logging.AddProvider(new CyteVel.Common.FileLoggerProvider(paths.LogFolder, AgentProduct.LogPrefix, LogLevel.Information));
 
 if (runningAsService)
     // Only warnings and errors go to the Event Log: the agent's own log file has the rest.
     builder.Logging.AddEventLog(settings =>
     {
-    settings.SourceName = "PRIROBEX ElvaRen";
+    settings.SourceName = AgentProduct.EventLogSource;
     settings.LogName = "Application";
     settings.Filter = (_, level) => level >= LogLevel.Warning;
     });
 else builder.Logging.AddSimpleConsole(_ => _.SingleLine = true);
 
 builder.Services.AddSingleton(paths);
-builder.Services.AddSingleton(new CyteVel.Common.SecretProtector("ElvaRen"))
+builder.Services.AddSingleton(new CyteVel.Common.SecretProtector(AgentProduct.ProductId))
     .AddSingleton<AgentConfigStore>()
     .AddSingleton<StartupInfo>();
 builder.Services.AddSingleton<IResultStore>(sp => new SqliteResultStore(
@@ -63,7 +63,7 @@ var app = builder.Build();
 var configStore = app.Services.GetRequiredService<AgentConfigStore>();
 configStore.Refresh();
 var startup = app.Services.GetRequiredService<StartupInfo>();
-startup.Urls = configStore.Current?.EffectiveUrls ?? "http://localhost:5099";
+startup.Urls = configStore.Current?.EffectiveUrls ?? AgentProduct.DefaultUrls;
 // An error is kept only when no config loaded at all. AgentWorker then stops on it.
 startup.Error = configStore.Current == null ? configStore.Error : null;
 
@@ -133,7 +133,7 @@ public sealed class StartupInfo
     /// <summary>
     /// Same address as the fallback the host uses when no config loads.
     /// </summary>
-    public string Urls { get; set; } = "http://localhost:5099";
+    public string Urls { get; set; } = AgentProduct.DefaultUrls;
     public string? Error { get; set; }
 }
 
@@ -193,7 +193,7 @@ public sealed class AgentWorker : BackgroundService
         _state.StartedAt      = DateTimeOffset.Now;
         _state.Urls           = _startup.Urls;
 
-        _logger.LogInformation("{Product} {Version} starting. Data folder: {Folder}", "PRIROBEX ElvaRen", CyteVel.Common.AppVersion.Running, _paths.DataFolder);
+        _logger.LogInformation("{Product} {Version} starting. Data folder: {Folder}", AgentProduct.ProductName, CyteVel.Common.AppVersion.Running, _paths.DataFolder);
 
         // Without a usable config.json the service has nothing to run: say why somewhere readable and stop cleanly.
         if (_startup.Error != null)
@@ -214,7 +214,7 @@ public sealed class AgentWorker : BackgroundService
         }
 
         // Recorded once, when the agent starts.
-        PRIROBEX.Common.PrirobexRegistry.TryTouchLastRun("ElvaRen");
+        PRIROBEX.Common.PrirobexRegistry.TryTouchLastRun(AgentProduct.ProductId);
 
         WriteState(DateTimeOffset.Now);
 
@@ -236,7 +236,7 @@ public sealed class AgentWorker : BackgroundService
         catch (Exception ex) when (ex is OperationCanceledException or TimeoutException) { }
         // A null heartbeat in state.json means the service stopped.
         WriteState(null); // no heartbeat: stopped
-        _logger.LogInformation("{Product} stopped.", "PRIROBEX ElvaRen");
+        _logger.LogInformation("{Product} stopped.", AgentProduct.ProductName);
     }
 
     private async Task TickAsync(CancellationToken ct)
@@ -292,7 +292,7 @@ public sealed class AgentWorker : BackgroundService
 
     private void FailStartup(string error)
     {
-        _logger.LogCritical("{Product} could not start: {Error}", "PRIROBEX ElvaRen", error);
+        _logger.LogCritical("{Product} could not start: {Error}", AgentProduct.ProductName, error);
         _state.StartupError = error;
         WriteState(null);
 

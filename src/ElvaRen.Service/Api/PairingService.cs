@@ -106,7 +106,7 @@ public sealed class PairingService
                     {
                         apiKey = key,
                         machine = Environment.MachineName,
-                        product = "PRIROBEX ElvaRen",
+                        product = AgentProduct.ProductName,
                         version = AppVersion.Running,
                     });
                 }

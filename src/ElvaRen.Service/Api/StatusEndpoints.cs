@@ -1,4 +1,5 @@
 using CyteVel.Common;
+using ElvaRen.Core;
 using ElvaRen.Core.Storage;
 using ElvaRen.Service.Scheduling;
 
@@ -12,7 +13,7 @@ public static class StatusEndpoints
         app.MapGet("/health", (PairingService pairing) => Results.Ok(new
         {
             status = "Healthy",
-            product = "PRIROBEX ElvaRen",
+            product = AgentProduct.ProductName,
             version = AppVersion.Running,
             machine = Environment.MachineName,
             pairing = true,
@@ -47,7 +48,7 @@ public static class StatusEndpoints
         app.MapGet("/api/info", (CheckRunner runner) => Results.Ok(new
         {
             machine = Environment.MachineName,
-            product = "PRIROBEX ElvaRen",
+            product = AgentProduct.ProductName,
             version = AppVersion.Running,
             checks = runner.Checks.Select(c => new
             {

@@ -23,7 +23,7 @@ public sealed class AgentConfig
     /// </summary>
     public bool IsPaired => !string.IsNullOrWhiteSpace(ApiKey);
 
-    public string EffectiveUrls => string.IsNullOrWhiteSpace(Urls) ? "http://localhost:5099" : Urls.Trim();
+    public string EffectiveUrls => string.IsNullOrWhiteSpace(Urls) ? AgentProduct.DefaultUrls : Urls.Trim();
 
     /// <summary>Tight parse: unknown keys fail, so a mistyped monitor check cannot silently do nothing.</summary>
     public static AgentConfig Parse(string json)
@@ -54,8 +54,8 @@ public sealed class AgentConfig
             ApiKey = configuration["ApiKey"]
         };
 
-        CyteVel.Common.ConfigBinding.BindStrict(configuration.GetSection("Monitor"), config.Monitor);
-        CyteVel.Common.ConfigBinding.BindStrict(configuration.GetSection("Pairing"), config.Pairing);
+        CyteVel.Common.ConfigBinding.BindStrict(configuration.GetSection(MonitorOptions.SectionName), config.Monitor);
+        CyteVel.Common.ConfigBinding.BindStrict(configuration.GetSection(PairingOptions.SectionName), config.Pairing);
         return config;
     }
 }

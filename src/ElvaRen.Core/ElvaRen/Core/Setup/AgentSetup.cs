@@ -61,7 +61,7 @@ public static class AgentSetup
         {
             // Where the 32-bit CashRallato folder exists, the template's paths already point at it,
             // so they are left as they are.
-            var notFoundYet = Directory.Exists(@"C:\Program Files (x86)\CashRallato") ? 0 : CashRallatoLocator.Retarget(root, cashRallatoFolder);
+            var notFoundYet = Directory.Exists(CashRallatoLocator.TemplateFolder) ? 0 : CashRallatoLocator.Retarget(root, cashRallatoFolder);
             // 2.1.0 pointed some paths at the CashRallato Service folder instead of CashRallato's own,
             // so the log check scanned a folder for files that aren't there (TO-147).
             var repaired = CashRallatoLocator.RepairServiceFolderPaths(root, cashRallatoFolder, Directory.Exists);
