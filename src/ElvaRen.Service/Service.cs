@@ -44,7 +44,7 @@ if (runningAsService)
     settings.LogName = "Application";
     settings.Filter = (_, level) => level >= LogLevel.Warning;
     });
-else builder.Logging.AddSimpleConsole(_ => _.SingleLine = true);
+else builder.Logging.AddSimpleConsole(options => options.SingleLine = true);
 
 builder.Services.AddSingleton(paths);
 builder.Services.AddSingleton(new CyteVel.Common.SecretProtector(AgentProduct.ProductId))
@@ -354,14 +354,14 @@ public sealed class AgentWorker : BackgroundService
         // Sorted case-insensitively by name so the order in state.json stays the same from one
         // write to the next.
         _state.Checks = _runner.Latest
-            .OrderBy(_ => _.CheckName, StringComparer.OrdinalIgnoreCase)
-            .Select(_ => new AgentCheckState
+            .OrderBy(result => result.CheckName, StringComparer.OrdinalIgnoreCase)
+            .Select(result => new AgentCheckState
             {
-                Name    = _.CheckName,
-                Type    = _.CheckType,
-                Status  = _.Status.ToString(),
-                Summary = _.Summary,
-                At      = _.TimestampUtc.ToLocalTime(),
+                Name    = result.CheckName,
+                Type    = result.CheckType,
+                Status  = result.Status.ToString(),
+                Summary = result.Summary,
+                At      = result.TimestampUtc.ToLocalTime(),
             })
             .ToList();
 
@@ -452,7 +452,7 @@ internal static class Cli
         if (WindowsServiceHelpers.IsWindowsService()) return null;
 
         string? dataFolder = null, seedFile = null, import1xFolder = null;
-        bool runAsService = false, register = false, unregister = false, showHelp = false, printProductInfo = false,
+        bool runInConsole = false, register = false, unregister = false, showHelp = false, printProductInfo = false,
             configure = false, unpair = false, newChecks = false;
         var setup = new SetupOptions();
 
@@ -463,7 +463,7 @@ internal static class Cli
             // reported as an unknown option "--port", with exit code 2.
             switch (args[i].ToLowerInvariant())
             {
-                case "--console":    runAsService = true; break;
+                case "--console":    runInConsole = true; break;
                 case "--register":   register = true;     break;
                 case "--unregister": unregister = true;   break;
                 case "--help" or "-h" or "-?" or "/?": showHelp = true; break;
@@ -494,8 +494,8 @@ internal static class Cli
 
         // --data-folder, --seed, --new-checks and --help are not modes. Help is checked after
         // this, so "--help --console --register" still exits with 2.
-        var modes = new[] { runAsService, register, unregister, printProductInfo, import1xFolder != null, configure, unpair };
-        if (modes.Count(_ => _) > 1)
+        var modes = new[] { runInConsole, register, unregister, printProductInfo, import1xFolder != null, configure, unpair };
+        if (modes.Count(mode => mode) > 1)
         {
             Console.Error.WriteLine(
                 "Use only one of --console, --register, --unregister, --configure, --unpair, --product-info and --import-1x.");
@@ -538,7 +538,7 @@ internal static class Cli
         }
         if (unpair) return Installer.Unpair(paths);
         // --console returns null so the host runs in this process, logging to the console.
-        if (runAsService) return null;
+        if (runInConsole) return null;
 
         // Open the data folder.
         var shellError = ProductLauncher.Open(paths.DataFolder);

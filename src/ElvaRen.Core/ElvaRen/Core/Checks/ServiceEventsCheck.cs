@@ -127,7 +127,7 @@ public sealed class ServiceEventsCheck : MonitorCheckBase
         _logger.LogDebug("{Check}: {Summary}", Name, summary);
 
         var rows = states
-            .OrderByDescending(state => (int)state.Status)
+            .OrderByDescending(state => state.Status)
             .ThenBy(state => state.Service, StringComparer.OrdinalIgnoreCase)
             .Take(Math.Max(1, _options.MaxRows))
             .Select(state => new[]

@@ -93,8 +93,8 @@ public sealed class SqlFreshnessCheck : MonitorCheckBase
 
         // The average arrives as seconds since AverageEpoch; the other
         // aggregates arrive as a date/time value.
-        var timestamp = value is double epochDays
-            ? ToDateTimeOffset(AverageEpoch.AddSeconds(epochDays), _options.TimestampIsUtc)
+        var timestamp = value is double epochSeconds
+            ? ToDateTimeOffset(AverageEpoch.AddSeconds(epochSeconds), _options.TimestampIsUtc)
             : ToDateTimeOffset(value, _options.TimestampIsUtc);
         // The age is negative when the timestamp lies ahead of the host clock. For the average, a
         // value of 108000 maps to AverageEpoch plus 1 day 6 hours, which is 2020-01-02 06:00.

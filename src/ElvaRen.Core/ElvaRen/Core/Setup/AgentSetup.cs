@@ -61,13 +61,13 @@ public static class AgentSetup
         {
             // Where the 32-bit CashRallato folder exists, the template's paths already point at it,
             // so they are left as they are.
-            var notFoundYet = Directory.Exists(CashRallatoLocator.TemplateFolder) ? 0 : CashRallatoLocator.Retarget(root, cashRallatoFolder);
+            var retargeted = Directory.Exists(CashRallatoLocator.TemplateFolder) ? 0 : CashRallatoLocator.Retarget(root, cashRallatoFolder);
             // 2.1.0 pointed some paths at the CashRallato Service folder instead of CashRallato's own,
             // so the log check scanned a folder for files that aren't there (TO-147).
             var repaired = CashRallatoLocator.RepairServiceFolderPaths(root, cashRallatoFolder, Directory.Exists);
-            // notFoundYet is always 0 when the 32-bit CashRallato folder exists, so that part of the
+            // retargeted is always 0 when the 32-bit CashRallato folder exists, so that part of the
             // message only appears for installs elsewhere.
-            steps.Add(ImportStep.Ok($"CashRallato found at {cashRallatoFolder}" + (notFoundYet > 0 ? $"; {notFoundYet} path(s) pointed there" : "") + (repaired > 0 ? $"; {repaired} path(s) that 2.1.0 pointed at the CashRallato Service folder corrected" : "")));
+            steps.Add(ImportStep.Ok($"CashRallato found at {cashRallatoFolder}" + (retargeted > 0 ? $"; {retargeted} path(s) pointed there" : "") + (repaired > 0 ? $"; {repaired} path(s) that 2.1.0 pointed at the CashRallato Service folder corrected" : "")));
         }
 
         // One report line per check name Apply changed; names without their own wording get the
@@ -85,8 +85,8 @@ public static class AgentSetup
         // Monitor on another PC, so an unpaired install is switched over to all addresses.
         var wantedUrl = $"http://0.0.0.0:{options.Port}";
         var currentUrl = root["Urls"]?.GetValue<string>();
-        var freshEnough = string.IsNullOrWhiteSpace(root["ApiKey"]?.GetValue<string>());
-        if (options.Port != 5099 || (freshEnough && (string.IsNullOrWhiteSpace(currentUrl) || UrlHelper.IsLoopbackOnly(currentUrl))))
+        var unpaired = string.IsNullOrWhiteSpace(root["ApiKey"]?.GetValue<string>());
+        if (options.Port != 5099 || (unpaired && (string.IsNullOrWhiteSpace(currentUrl) || UrlHelper.IsLoopbackOnly(currentUrl))))
         {
             root["Urls"] = wantedUrl;
             steps.Add(ImportStep.Ok($"Listening on {wantedUrl}, so the Fleet Monitor can reach this agent"));
