@@ -80,7 +80,7 @@ public sealed class PairingService
             // Without a remote address there is nothing to check against Pairing.AllowFrom.
             if (config is null || remote is null)
             {
-                return Results.Json(new { error = "not-ready", message = "The agent's config.json isn't loaded." }, statusCode: 503);
+                return Results.Json(new { error = "not-ready", message = "The agent's config.json isn't loaded." }, statusCode: StatusCodes.Status503ServiceUnavailable);
             }
 
             var now = DateTimeOffset.Now;

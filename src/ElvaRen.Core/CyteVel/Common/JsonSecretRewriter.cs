@@ -35,13 +35,13 @@ public static class JsonSecretRewriter
       {
          // A value is identified by its text, so two places the transform replaces get the
          // same replacement: the text edit cannot tell them apart.
-         if (!replacements.TryGetValue(value, out var revealed))
+         if (!replacements.TryGetValue(value, out var replacement))
          {
-            revealed = transform(path, name, value);
+            replacement = transform(path, name, value);
             // Untransformed values are not counted, so only values being replaced are matched
             // against the text.
-            if (revealed is null || revealed == value) return null;
-            replacements[value] = revealed;
+            if (replacement is null || replacement == value) return null;
+            replacements[value] = replacement;
          }
          // A place the transform leaves keeps its value though the same text is replaced
          // elsewhere; uncounted, it fails the text edit's count, so the fallback carries the tree.
@@ -49,7 +49,7 @@ public static class JsonSecretRewriter
          // Tree occurrences, checked later against the text. A secret held in two properties
          // counts 2, and its literal must then appear exactly twice in the file.
          occurrences[value] = occurrences.GetValueOrDefault(value) + 1;
-         return revealed;
+         return replacement;
       });
 
       // Null tells the caller there is nothing to write.
